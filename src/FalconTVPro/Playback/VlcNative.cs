@@ -43,7 +43,7 @@ internal static class VlcNative
             if (dir is null)
                 throw new InvalidOperationException("لم يتم العثور على ملفات VLC (libvlc.dll).");
 
-            Core.Initialize(dir);
+            LibVLCSharp.Shared.Core.Initialize(dir);
             _coreReady = true;
         }
     }

@@ -133,7 +133,7 @@ public sealed class DetailPage : UserControl
             var fav = new Button { Content = _shell.T(L10nKey.AddToFavorites), Style = (Style)Application.Current.Resources["GhostButtonStyle"], Width = 140, HorizontalAlignment = HorizontalAlignment.Left };
             fav.Click += (_, _) => _shell.Session.Favorites?.Toggle(_movie);
             actions.Children.Add(fav);
-            actions.Children.Add(new DownloadActionPanel(_shell, _movie, compact: true, buttonWidth: 140));
+            actions.Children.Add(new DownloadActionPanel(_shell, _movie, startWidth: 140));
         }
         info.Children.Add(actions);
 
@@ -402,9 +402,9 @@ public sealed class DetailPage : UserControl
                 Width = 110,
                 Margin = new Thickness(12, 0, 0, 0),
             };
-            play.Click += (_, _) => _shell.RequestPlay(captured.Channel, fromStart: true);
+            play.Click += (_, _) => _shell.RequestPlay(captured.Channel, resume: false);
             actions.Children.Add(play);
-            actions.Children.Add(new DownloadActionPanel(_shell, captured.Channel, compact: true, buttonWidth: 110));
+            actions.Children.Add(new DownloadActionPanel(_shell, captured.Channel, startWidth: 110));
             Grid.SetColumn(actions, 1);
             grid.Children.Add(actions);
 
@@ -417,7 +417,7 @@ public sealed class DetailPage : UserControl
     {
         if (_movie is not null)
         {
-            _shell.RequestPlay(_movie, fromStart: true);
+            _shell.RequestPlay(_movie, resume: false);
             return;
         }
 
@@ -443,7 +443,7 @@ public sealed class DetailPage : UserControl
         var target = best ?? _episodeRows.FirstOrDefault();
         if (target is not null)
         {
-            _shell.RequestPlay(target.Channel, fromStart: true);
+            _shell.RequestPlay(target.Channel, resume: false);
         }
     }
 }

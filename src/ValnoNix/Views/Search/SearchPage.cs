@@ -85,7 +85,7 @@ public sealed class SearchPage : UserControl
         {
             _results.Children.Add(Section(_shell.T(L10nKey.Cat_Channels)));
             foreach (var c in live)
-                _results.Children.Add(Row(c.Name, c.IconUrl, _shell.T(L10nKey.Badge_Live), () => _shell.RequestPlay(c, isLive: true)));
+                _results.Children.Add(Row(c.Name, c.IconUrl, _shell.T(L10nKey.Badge_Live), () => _shell.RequestPlay(c)));
         }
         if (movies.Count > 0)
         {

@@ -34,7 +34,7 @@ public sealed class SettingsPage : UserControl
                 () => shell.Session.Settings.Update(s => s.Language = s.Language == AppLanguage.Arabic ? AppLanguage.English : AppLanguage.Arabic), null),
             (shell.T(L10nKey.AutoPlayNext), "\uE8AB", shell.Session.Settings.Current.AutoPlayNextEpisode ? shell.T(L10nKey.On) : shell.T(L10nKey.Off),
                 () => shell.Session.Settings.Update(s => s.AutoPlayNextEpisode = !s.AutoPlayNextEpisode), null),
-            (shell.T(L10nKey.AdultFilter), "\uE768", shell.T(L10nKey.Manage), null, null),
+            (shell.T(L10nKey.AdultFilter), "\uE768", shell.T(L10nKey.Manage), () => shell.SelectTab(AppTab.HiddenCategories), null),
             (shell.T(L10nKey.LiveStreamFormat), "\uE704", "." + shell.Session.Settings.Current.LiveStreamFormat.FileExtension(),
                 () => { shell.Session.Settings.Update(s => s.LiveStreamFormat = s.LiveStreamFormat == LiveStreamFormat.Ts ? LiveStreamFormat.M3U8 : LiveStreamFormat.Ts);
                         shell.Session.Library?.SetLiveFormat(shell.Session.Settings.Current.LiveStreamFormat); }, null),
