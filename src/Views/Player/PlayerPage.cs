@@ -124,6 +124,7 @@ public sealed class PlayerPage : UserControl
             {
                 _vlc.Attach(_video.SwapChainOptions);
                 _vlc.Player!.EndReached += (_, _) => DispatcherQueue.TryEnqueue(OnEnded);
+                _vlc.Player.Paused += (_, _) => DispatcherQueue.TryEnqueue(() => SetPlayGlyph("\uE768"));
                 _attached = true;
             }
             _pendingUri = null;
