@@ -6,6 +6,17 @@ namespace GalriTo.Tests;
 
 public class CatalogTests
 {
+    /// <summary>Signs in as a restored profile does: the code is resolved again by the session.</summary>
+    private static async Task<AppSession> SignInAsync(PanelStubServer stub)
+    {
+        TestEnv.FreshDataFolder();
+        Environment.SetEnvironmentVariable("GALRITO_RESOLVER_URL", stub.BaseUri.ToString());
+        var session = new AppSession();
+        await session.LoginAsync(new PlaylistProfile { Id = "p", DisplayName = TestEnv.Code, Username = TestEnv.User }, TestEnv.Pass, false);
+        Assert.True(session.IsAuthenticated);
+        return session;
+    }
+
     [Fact]
     public async Task EveryKindLoadsWithCountsThatAgreeWithTheData()
     {
@@ -68,10 +79,7 @@ public class CatalogTests
     public async Task WarmCacheServesTheCatalogWhenThePanelIsGone()
     {
         await using var stub = await PanelStubServer.StartAsync();
-        TestEnv.FreshDataFolder();
-        Environment.SetEnvironmentVariable("GALRITO_RESOLVER_URL", stub.BaseUri.ToString());
-        var first = new AppSession();
-        await first.LoginAsync(new PlaylistProfile { Id = "p", DisplayName = TestEnv.Code, Username = TestEnv.User }, TestEnv.Pass, false);
+        var first = await SignInAsync(stub);
         await first.Library!.RefreshAllAsync();
 
         var next = new AppSession();
@@ -85,23 +93,18 @@ public class CatalogTests
         Assert.Equal(5, library.LiveChannels.Count);
         Assert.Equal(3, library.VodChannels.Count);
         Assert.Equal(2, library.SeriesList.Count);
-        _ = TestEnv.Stub;
     }
 
     [Fact]
     public async Task UnreachablePanelSetsLoadErrorWithoutThrowing()
     {
         await using var stub = await PanelStubServer.StartAsync();
-        TestEnv.FreshDataFolder();
-        Environment.SetEnvironmentVariable("GALRITO_RESOLVER_URL", stub.BaseUri.ToString());
-        var session = new AppSession();
-        await session.LoginAsync(new PlaylistProfile { Id = "p", DisplayName = TestEnv.Code, Username = TestEnv.User }, TestEnv.Pass, false);
+        var session = await SignInAsync(stub);
         await stub.DisposeAsync();
 
         await session.Library!.LoadVodIfNeededAsync();
 
         Assert.NotNull(session.Library.LoadError);
         Assert.Empty(session.Library.VodChannels);
-        _ = TestEnv.Stub;
     }
 }

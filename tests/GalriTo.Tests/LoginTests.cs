@@ -67,7 +67,6 @@ public class LoginTests
         await login.SubmitAsync();
 
         Assert.Equal(L10n.T(L10nKey.NetworkError, AppLanguage.Arabic), login.ErrorMessage);
-        _ = TestEnv.Stub;
     }
 
     [Fact]
