@@ -1,4 +1,5 @@
-// Runs the panel stand-in on loopback: dotnet run --project stubs/PanelStub [-- http://127.0.0.1:5080]
+// Stand-in for the provider's Xtream panel and code resolver, run on loopback:
+// dotnet run --project stubs/PanelStub [-- http://127.0.0.1:5080]
 using PanelStub;
 
 await using var stub = await PanelStubServer.StartAsync(url: args.FirstOrDefault() ?? "http://127.0.0.1:5080");
