@@ -126,23 +126,20 @@ public sealed class ParentalControl
     private sealed class Saved
     {
         public string Pin { get; set; } = "0000";
-        public HashSet<string> Locked { get; set; } = new();
     }
 
     private readonly string _path;
     private readonly Saved _saved;
+    private readonly IdSetFile _locked;
 
     internal ParentalControl(string folder)
     {
         _path = Path.Combine(folder, "parental.json");
         _saved = JsonFile.Read<Saved>(_path);
+        _locked = new IdSetFile(Path.Combine(folder, "parental-locks.json"));
     }
 
-    public bool IsLocked(Channel channel)
-    {
-        lock (_saved)
-            return _saved.Locked.Contains(channel.Id);
-    }
+    public bool IsLocked(Channel channel) => _locked.Has(channel.Id);
 
     public bool Verify(string pin)
     {
@@ -150,14 +147,7 @@ public sealed class ParentalControl
             return pin == _saved.Pin;
     }
 
-    public void ToggleLock(Channel channel)
-    {
-        lock (_saved)
-        {
-            if (!_saved.Locked.Remove(channel.Id)) _saved.Locked.Add(channel.Id);
-            JsonFile.Write(_path, _saved);
-        }
-    }
+    public void ToggleLock(Channel channel) => _locked.Flip(channel.Id);
 
     public bool TryChangePin(string currentPin, string newPin)
     {
