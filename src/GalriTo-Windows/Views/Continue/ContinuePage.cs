@@ -42,7 +42,7 @@ public sealed class ContinuePage : UserControl
                 wrap.Children.Add(new PosterTile(captured.Channel.Name,
                     PosterTile.UrlFor(captured.Channel, shell.Session.Library),
                     captured.FractionComplete,
-                    onClick: () => shell.RequestPlay(captured.Channel, resume: false)));
+                    onClick: () => shell.RequestPlay(captured.Channel)));
             }
             Grid.SetRow(scroll, 1); root.Children.Add(scroll);
         }

@@ -402,7 +402,7 @@ public sealed class DetailPage : UserControl
                 Width = 110,
                 Margin = new Thickness(12, 0, 0, 0),
             };
-            play.Click += (_, _) => _shell.RequestPlay(captured.Channel, resume: false);
+            play.Click += (_, _) => _shell.RequestPlay(captured.Channel);
             actions.Children.Add(play);
             actions.Children.Add(new DownloadActionPanel(_shell, captured.Channel, startWidth: 110));
             Grid.SetColumn(actions, 1);
@@ -417,7 +417,7 @@ public sealed class DetailPage : UserControl
     {
         if (_movie is not null)
         {
-            _shell.RequestPlay(_movie, resume: false);
+            _shell.RequestPlay(_movie);
             return;
         }
 
@@ -443,7 +443,7 @@ public sealed class DetailPage : UserControl
         var target = best ?? _episodeRows.FirstOrDefault();
         if (target is not null)
         {
-            _shell.RequestPlay(target.Channel, resume: false);
+            _shell.RequestPlay(target.Channel);
         }
     }
 }

@@ -121,7 +121,7 @@ namespace GalriTo.Views.Downloads
                     () =>
                     {
                         if (captured.Status == DownloadStatus.Completed)
-                            _shell.RequestPlay(captured.Channel, resume: false);
+                            _shell.RequestPlay(captured.Channel);
                     },
                     icons);
                 _grid.Children.Add(tile);
@@ -145,7 +145,7 @@ namespace GalriTo.Views.Downloads
 
             if (item.Status == DownloadStatus.Completed)
                 tile.Icons.Children.Add(DownloadActionPanel.Icon("\uE768", _shell.T(L10nKey.DownloadQualityPlay),
-                    () => _shell.RequestPlay(item.Channel, resume: false), 40));
+                    () => _shell.RequestPlay(item.Channel), 40));
             if (item.Status is DownloadStatus.Queued or DownloadStatus.Downloading)
                 tile.Icons.Children.Add(DownloadActionPanel.Icon("\uE769", _shell.T(L10nKey.DownloadQualityPause),
                     () => downloads.Pause(item.Id), 40));
