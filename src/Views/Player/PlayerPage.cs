@@ -177,14 +177,14 @@ public sealed class PlayerPage : UserControl
                 .ToList();
             var index = episodes.FindIndex(e => e.Id == current.StreamId);
             if (index < 0 || index + 1 >= episodes.Count) return;
-            var next = Channel.FromEpisode(episodes[index + 1], seriesId, current.CategoryId);
+            var next = episodes[index + 1];
             _shell.RequestPlay(new Channel
             {
-                StreamId = next.StreamId,
-                Kind = next.Kind,
-                Name = string.IsNullOrWhiteSpace(next.Name) ? current.Name : next.Name,
+                StreamId = next.Id,
+                Kind = MediaKind.Series,
+                Name = string.IsNullOrWhiteSpace(next.Title) ? current.Name : next.Title,
                 IconUrl = current.IconUrl,
-                CategoryId = next.CategoryId,
+                CategoryId = current.CategoryId,
                 ContainerExtension = next.ContainerExtension,
                 SeriesId = seriesId,
             }, resume: false);
