@@ -157,7 +157,7 @@ public sealed class LoginPage : UserControl
         _signupButton.Content = L10n.T(L10nKey.SignUp, language);
 
         FlowDirection = FlowDirection.LeftToRight;
-        _formCard.FlowDirection = language == AppLanguage.English ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+        _formCard.FlowDirection = language == AppLanguage.Arabic ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
 
         SyncState();
     }
