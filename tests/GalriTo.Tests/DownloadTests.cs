@@ -1,5 +1,6 @@
 using GalriTo.Core.Models;
 using GalriTo.Core.Services;
+using GalriTo.ViewModels;
 
 namespace GalriTo.Tests;
 
@@ -64,6 +65,32 @@ public class DownloadTests
 
         Assert.Equal(rangesBefore + 1, TestEnv.Stub.RangeRequests);
         await AssertSameAsServedAsync(session, movie);
+    }
+
+    [Fact]
+    public async Task LogoutStopsARunningDownloadAndTheNextSignInResumesIt()
+    {
+        var (session, movie) = await SignedInWithMovieAsync(201);
+        var dropped = session.Downloads!;
+        var logouts = 0;
+        dropped.Changed += () =>
+        {
+            if (dropped.Find(movie.Id) is { Status: DownloadStatus.Downloading, ReceivedBytes: > 0 }
+                && Interlocked.Increment(ref logouts) == 1)
+                session.Logout();
+        };
+
+        Start(session, movie);
+        await TestEnv.WaitUntil(() => logouts > 0);
+        await Task.Delay(1000);
+        Assert.Equal(DownloadStatus.Paused, dropped.Find(movie.Id)!.Status);
+
+        var next = new AppSession();
+        await new LoginViewModel(next) { Code = TestEnv.Code, Username = TestEnv.User, Password = TestEnv.Pass }.SubmitAsync();
+        Assert.Equal(DownloadStatus.Paused, next.Downloads!.Find(movie.Id)!.Status);
+        next.Downloads.Resume(movie.Id);
+        await TestEnv.WaitUntil(() => next.Downloads.Find(movie.Id)!.Status == DownloadStatus.Completed);
+        await AssertSameAsServedAsync(next, movie);
     }
 
     [Fact]

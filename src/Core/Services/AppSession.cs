@@ -116,6 +116,7 @@ public sealed class AppSession
         CurrentProfile = null;
         UserInfo = null;
         Library = null;
+        Downloads?.PauseAll();
         Downloads = null;
         Progress = null;
         Favorites = null;

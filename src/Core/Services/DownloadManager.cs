@@ -88,6 +88,15 @@ public sealed class DownloadManager
 
     public void Pause(string id) => Stop(id, DownloadStatus.Paused);
 
+    internal void PauseAll()
+    {
+        List<string> running;
+        lock (_running)
+            running = _running.Keys.ToList();
+        foreach (var id in running)
+            Pause(id);
+    }
+
     public void Resume(string id)
     {
         if (Find(id) is { Status: not (DownloadStatus.Completed or DownloadStatus.Downloading or DownloadStatus.Queued) } item)
