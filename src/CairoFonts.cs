@@ -190,7 +190,7 @@ internal static class CairoFonts
 
                 @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts");
 
-            var idx = fileName switch
+            var valueName = fileName switch
 
             {
 
@@ -204,7 +204,7 @@ internal static class CairoFonts
 
             };
 
-            key?.SetValue(idx, destPath);
+            key?.SetValue(valueName, destPath);
 
         }
 

@@ -62,12 +62,12 @@ public sealed partial class LoginViewModel : ObservableObject
     [RelayCommand]
     public async Task SubmitAsync()
     {
-        var sl = _session.Settings.Current.Language;
+        var language = _session.Settings.Current.Language;
         if (IsBusy) return;
         if (string.IsNullOrWhiteSpace(Code) || string.IsNullOrWhiteSpace(Username) || string.IsNullOrEmpty(Password))
         {
             StatusMessage = null;
-            ErrorMessage = L10n.T(L10nKey.FillAllFields, sl);
+            ErrorMessage = L10n.T(L10nKey.FillAllFields, language);
             return;
         }
 
@@ -75,7 +75,7 @@ public sealed partial class LoginViewModel : ObservableObject
         ErrorMessage = null;
         // Neutral "signing in" message shown while we resolve the code, so
         // the admin never wonders what's happening behind a spinner.
-        StatusMessage = L10n.T(L10nKey.SigningInPleaseWait, sl);
+        StatusMessage = L10n.T(L10nKey.SigningInPleaseWait, language);
         try
         {
             // The code is resolved to a server first; the username and
@@ -102,11 +102,11 @@ public sealed partial class LoginViewModel : ObservableObject
                 CreatedAt    = existing?.CreatedAt ?? DateTime.UtcNow,
             };
 
-            StatusMessage = L10n.T(L10nKey.ValidatingCredentials, sl);
+            StatusMessage = L10n.T(L10nKey.ValidatingCredentials, language);
             await _session.LoginAsync(profile, Password, trustResolution: true);
             if (!_session.IsAuthenticated)
                 ErrorMessage = string.IsNullOrWhiteSpace(_session.AuthError)
-                    ? L10n.T(L10nKey.LoginFailed, sl)
+                    ? L10n.T(L10nKey.LoginFailed, language)
                     : _session.AuthError;
         }
         catch (Exception ex)
@@ -114,7 +114,7 @@ public sealed partial class LoginViewModel : ObservableObject
             // Never let a resolve/validate failure escape uncaught.
             // Convert it to a readable message and keep the login page live.
             CrashLog.Write("Login SubmitAsync failed", ex);
-            ErrorMessage = LoginErrorText.From(ex, sl);
+            ErrorMessage = LoginErrorText.From(ex, language);
         }
         finally
         {
@@ -130,12 +130,12 @@ public sealed partial class LoginViewModel : ObservableObject
     [RelayCommand]
     public async Task OpenSignupAsync()
     {
-        var sl = _session.Settings.Current.Language;
+        var language = _session.Settings.Current.Language;
         if (IsBusy || IsOpeningSignup)
             return; // a tap while in flight is a no-op
         IsOpeningSignup = true;
         ErrorMessage = null;
-        StatusMessage = L10n.T(L10nKey.SigningInPleaseWait, sl);
+        StatusMessage = L10n.T(L10nKey.SigningInPleaseWait, language);
         try
         {
             var url = await CodeResolverClient.FetchSignupUrlAsync();
@@ -146,7 +146,7 @@ public sealed partial class LoginViewModel : ObservableObject
             // Reaching the browser is the whole job here, so a failed
             // resolve or launch is a message, never a crash.
             CrashLog.Write("Login OpenSignupAsync failed", ex);
-            ErrorMessage = LoginErrorText.From(ex, sl);
+            ErrorMessage = LoginErrorText.From(ex, language);
         }
         finally
         {

@@ -122,7 +122,7 @@ public sealed partial class ShellViewModel : ObservableObject
         try
         {
             BootstrapStatus = T(L10nKey.Loading);
-            BootstrapStatus = T(L10nKey.CatalogOrder);
+            BootstrapStatus = T(L10nKey.SyncMovies);
             await RunPhaseAsync(library.LoadVodIfNeededAsync).ConfigureAwait(false);
 
             BootstrapStatus = T(L10nKey.SyncSeries);

@@ -180,12 +180,12 @@ public sealed class DetailPage : UserControl
             if (_movie is not null)
             {
                 var result = await library.VodInfoAsync(_movie.StreamId);
-                var i = result.Info;
-                _plot.Text = i?.Plot ?? "";
-                _meta.Text = string.Join(" · ", new[] { i?.Genre, i?.ReleaseDate, i?.Duration, string.IsNullOrWhiteSpace(i?.Rating) ? null : "★ " + i!.Rating }
+                var info = result.Info;
+                _plot.Text = info?.Plot ?? "";
+                _meta.Text = string.Join(" · ", new[] { info?.Genre, info?.ReleaseDate, info?.Duration, string.IsNullOrWhiteSpace(info?.Rating) ? null : "★ " + info!.Rating }
                     .Where(s => !string.IsNullOrWhiteSpace(s)));
                 BindWatchProgress(_movie);
-                ApplyBackdrop(i?.BackdropUrl);
+                ApplyBackdrop(info?.BackdropUrl);
                 return;
             }
 

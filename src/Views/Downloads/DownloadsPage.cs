@@ -144,10 +144,10 @@ namespace GalriTo.Views.Downloads
                 return;
 
             if (item.Status == DownloadStatus.Completed)
-                tile.Icons.Children.Add(DownloadActionPanel.Icon("\uE768", _shell.T(L10nKey.DownloadQualityPlay),
+                tile.Icons.Children.Add(DownloadActionPanel.Icon("\uE768", _shell.T(L10nKey.DownloadPlay),
                     () => _shell.RequestPlay(item.Channel), 40));
             if (item.Status is DownloadStatus.Queued or DownloadStatus.Downloading)
-                tile.Icons.Children.Add(DownloadActionPanel.Icon("\uE769", _shell.T(L10nKey.DownloadQualityPause),
+                tile.Icons.Children.Add(DownloadActionPanel.Icon("\uE769", _shell.T(L10nKey.DownloadPause),
                     () => downloads.Pause(item.Id), 40));
             if (item.Status == DownloadStatus.Paused || item.Status is DownloadStatus.Failed or DownloadStatus.NoSpace)
                 tile.Icons.Children.Add(DownloadActionPanel.Icon("\uE768", _shell.T(L10nKey.ResumeDownload),

@@ -52,7 +52,7 @@ public sealed class SettingsPage : UserControl
             Grid.SetColumn(tile, i % 4); Grid.SetRow(tile, i / 4);
             grid.Children.Add(tile);
         }
-        var note = new TextBlock { Text = shell.T(L10nKey.IosInstallNote),
+        var note = new TextBlock { Text = shell.T(L10nKey.InstallNote),
             Margin = new Thickness(50, 0, 50, 24), Foreground = (Brush)Application.Current.Resources["BrushMuted"],
             TextWrapping = TextWrapping.Wrap, FontSize = 13 };
         root.Children.Add(grid);
