@@ -58,7 +58,7 @@ public partial class App : Application
         Brush("BrushGoldDark", 255, 138, 106, 34);
         Brush("BrushGoldLight", 255, 232, 197, 106);
         Brush("BrushField", 255, 28, 28, 30);
-        theme["BrushWhite"] = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255));
+        theme["BrushWhite"] = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.White);
         theme["BrushMuted"] = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(153, 255, 255, 255));
         theme["CairoRegular"] = LocalAssets.Regular;
         theme["CairoSemiBold"] = LocalAssets.SemiBold;
@@ -77,7 +77,7 @@ public partial class App : Application
         theme["GoldButtonStyle"] = MakeButtonStyle(
             (Microsoft.UI.Xaml.Media.Brush)theme["BrushGoldLight"], (Microsoft.UI.Xaml.Media.Brush)theme["BrushBackground"], null, true);
         theme["GhostButtonStyle"] = MakeButtonStyle(
-            new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(0, 0, 0, 0)),
+            new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Transparent),
             (Microsoft.UI.Xaml.Media.Brush)theme["BrushGold"], (Microsoft.UI.Xaml.Media.Brush)theme["BrushGold"], true);
         theme["FieldTextBoxStyle"] = MakeTextBoxStyle((Microsoft.UI.Xaml.Media.Brush)theme["BrushField"]);
         theme["FieldPasswordStyle"] = MakePasswordStyle((Microsoft.UI.Xaml.Media.Brush)theme["BrushField"]);
@@ -118,7 +118,7 @@ public partial class App : Application
         var s = new Microsoft.UI.Xaml.Style(typeof(Microsoft.UI.Xaml.Controls.TextBox));
         s.Setters.Add(new Microsoft.UI.Xaml.Setter(Microsoft.UI.Xaml.Controls.Control.BackgroundProperty, background));
         s.Setters.Add(new Microsoft.UI.Xaml.Setter(Microsoft.UI.Xaml.Controls.Control.ForegroundProperty,
-            new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255))));
+            new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.White)));
         s.Setters.Add(new Microsoft.UI.Xaml.Setter(Microsoft.UI.Xaml.Controls.Control.BorderThicknessProperty,
             new Microsoft.UI.Xaml.Thickness(0)));
         s.Setters.Add(new Microsoft.UI.Xaml.Setter(Microsoft.UI.Xaml.Controls.Control.FontFamilyProperty, LocalAssets.Family));
@@ -136,7 +136,7 @@ public partial class App : Application
         var s = new Microsoft.UI.Xaml.Style(typeof(Microsoft.UI.Xaml.Controls.PasswordBox));
         s.Setters.Add(new Microsoft.UI.Xaml.Setter(Microsoft.UI.Xaml.Controls.Control.BackgroundProperty, background));
         s.Setters.Add(new Microsoft.UI.Xaml.Setter(Microsoft.UI.Xaml.Controls.Control.ForegroundProperty,
-            new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255))));
+            new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.White)));
         s.Setters.Add(new Microsoft.UI.Xaml.Setter(Microsoft.UI.Xaml.Controls.Control.BorderThicknessProperty,
             new Microsoft.UI.Xaml.Thickness(0)));
         s.Setters.Add(new Microsoft.UI.Xaml.Setter(Microsoft.UI.Xaml.Controls.Control.FontFamilyProperty, LocalAssets.Family));

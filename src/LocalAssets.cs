@@ -106,7 +106,7 @@ internal sealed class LocalBrandImage : Grid
             Width = width,
             Height = height,
             CornerRadius = new CornerRadius(12),
-            Background = new SolidColorBrush(Windows.UI.Color.FromArgb(0, 0, 0, 0)),
+            Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent),
             BorderThickness = new Thickness(0),
             Child = new FontIcon
             {

@@ -27,7 +27,7 @@ public sealed class MainWindow : Window
     private readonly ShellViewModel _shell;
     private VlcPlaybackService? _vlc;
     private PlayerPage? _playerPage;
-    private object? _multiScreenPage;
+    private MultiScreenPage? _multiScreenPage;
     private readonly ContentControl _host = new() { HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
     private readonly Grid _bootstrapOverlay = new() { Visibility = Visibility.Collapsed };
     private readonly TextBlock _bootstrapText = new();
@@ -102,7 +102,7 @@ public sealed class MainWindow : Window
         _bootstrapOverlay.IsHitTestVisible = show;
         _bootstrapText.Text = App.Session.ShouldHoldLoginUi && !_shell.IsBootstrapping ? _shell.T(L10nKey.SignInLoading) : _shell.BootstrapStatus;
         _bootstrapText.Foreground = show && _shell.BootstrapStatus == _shell.T(L10nKey.LoadingError)
-            ? new SolidColorBrush(UIColor.FromArgb(255, 255, 255, 255))
+            ? new SolidColorBrush(Microsoft.UI.Colors.White)
             : (Brush)Application.Current.Resources["BrushGold"];
     }
     private void BuildUi()
@@ -209,7 +209,7 @@ public sealed class MainWindow : Window
         catch (Exception ex)
         {
             CrashLog.Write("ShowCurrent failed", ex);
-            _host.Content = new TextBlock { Text = ex.Message, Foreground = new SolidColorBrush(UIColor.FromArgb(255,255,255,255)), Margin = new Thickness(32), TextWrapping = TextWrapping.Wrap };
+            _host.Content = new TextBlock { Text = ex.Message, Foreground = new SolidColorBrush(Microsoft.UI.Colors.White), Margin = new Thickness(32), TextWrapping = TextWrapping.Wrap };
         }
     }
     private async void OnPlayRequested(Channel channel, bool resume)

@@ -73,6 +73,6 @@ internal static class VlcNative
         InitializeCore();
         using var vlc = CreateLibVlc();
         using var player = new MediaPlayer(vlc);
-        CrashLog.Write(player is null ? "VLC smoke failed: no player" : "VLC smoke ok");
+        CrashLog.Write("VLC smoke ok");
     }
 }

@@ -27,7 +27,7 @@ public sealed class VlcPlaybackService : IDisposable
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         if (swapChainOptions is null || swapChainOptions.Length == 0)
-            throw new InvalidOperationException("سطح عرض الفيديو غير جاهز."); // Arabic-first
+            throw new InvalidOperationException("سطح عرض الفيديو غير جاهز.");
 
         if (_player != null) return;
 
@@ -44,7 +44,7 @@ public sealed class VlcPlaybackService : IDisposable
         _player.EncounteredError += (_, _) =>
         {
             CrashLog.Write("VLC EncounteredError", null);
-            Failed?.Invoke("تعذّر تشغيل هذا البث."); // Arabic-first
+            Failed?.Invoke("تعذّر تشغيل هذا البث.");
         };
         _player.Playing += (_, _) => Playing?.Invoke();
         _player.Stopped += (_, _) => Stopped?.Invoke();
@@ -55,7 +55,7 @@ public sealed class VlcPlaybackService : IDisposable
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         if (_libVlc is null || _player is null)
-            throw new InvalidOperationException("مشغّل VLC غير جاهز."); // Arabic-first
+            throw new InvalidOperationException("مشغّل VLC غير جاهز.");
 
         Channel = channel;
         CrashLog.Write($"VLC Play {channel.Kind} {channel.Name} {url.Scheme}://...", null);

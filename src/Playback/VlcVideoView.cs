@@ -31,7 +31,7 @@ public sealed class VlcVideoView : SwapChainPanel, IDisposable
     public bool IsReady => _loaded && _options is not null && ActualWidth > 2 && ActualHeight > 2;
 
     public string[] SwapChainOptions =>
-        _options ?? throw new InvalidOperationException("سطح العرض غير جاهز."); // Arabic-first
+        _options ?? throw new InvalidOperationException("سطح العرض غير جاهز.");
 
     public VlcVideoView()
     {
@@ -88,7 +88,7 @@ public sealed class VlcVideoView : SwapChainPanel, IDisposable
                 catch (SharpDXException) { }
             }
             if (_device is null)
-                throw new InvalidOperationException("تعذّر إنشاء جهاز Direct3D11 لعرض الفيديو."); // Arabic-first
+                throw new InvalidOperationException("تعذّر إنشاء جهاز Direct3D11 لعرض الفيديو.");
 
             device = _device.QueryInterface<Device1>();
             var description = new SwapChainDescription1

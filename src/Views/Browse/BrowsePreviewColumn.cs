@@ -51,7 +51,7 @@ internal sealed class BrowsePreviewColumn : UserControl, IDisposable
         grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-        _surface.Background = new SolidColorBrush(Color.FromArgb(255, 0, 0, 0));
+        _surface.Background = new SolidColorBrush(Microsoft.UI.Colors.Black);
         _surface.MinHeight = 200;
         _surface.Children.Add(_video);
         _surface.Children.Add(_poster);

@@ -79,7 +79,7 @@ public sealed class ContentBrowsePage : UserControl, IDisposable
 
         // --- Categories ---
         // Text must stay LTR (ListViewItem may stretch & RTL-flip its content).
-        _categories.Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(0, 0, 0, 0));
+        _categories.Background = new SolidColorBrush(Colors.Transparent);
         _categories.FlowDirection = FlowDirection.LeftToRight;
         _categories.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         _categories.ItemContainerStyle = CategoryContainerStyle();
@@ -245,7 +245,7 @@ public sealed class ContentBrowsePage : UserControl, IDisposable
         // ListView.ItemsSource must be bound on the UI thread (we're across an
         // await that may resume off-apartment).
         if (!DispatcherQueue.HasThreadAccess)
-            DispatcherQueue.TryEnqueue(() => BindLoaded());
+            DispatcherQueue.TryEnqueue(BindLoaded);
         else
             BindLoaded();
     }

@@ -34,15 +34,14 @@ public sealed class ContinuePage : UserControl
         }
         else
         {
-            var scroll = PosterWrap.Create(168, 248);
+            var scroll = PosterWrap.Create(PosterTile.CellWidth, PosterTile.CellHeight);
             var wrap = PosterWrap.PanelOf(scroll);
             foreach (var entry in entries)
             {
-                var captured = entry;
-                wrap.Children.Add(new PosterTile(captured.Channel.Name,
-                    PosterTile.UrlFor(captured.Channel, shell.Session.Library),
-                    captured.FractionComplete,
-                    onClick: () => shell.RequestPlay(captured.Channel)));
+                wrap.Children.Add(new PosterTile(entry.Channel.Name,
+                    PosterTile.UrlFor(entry.Channel, shell.Session.Library),
+                    entry.FractionComplete,
+                    onClick: () => shell.RequestPlay(entry.Channel)));
             }
             Grid.SetRow(scroll, 1); root.Children.Add(scroll);
         }

@@ -280,7 +280,6 @@ public sealed class DetailPage : UserControl
         _seasonCards.Children.Clear();
         foreach (var row in seasons)
         {
-            var captured = row;
             var button = new Button
             {
                 MinWidth = 96,
@@ -291,13 +290,13 @@ public sealed class DetailPage : UserControl
                 FontFamily = LocalAssets.Family,
                 FontWeight = FontWeights.Bold,
                 FontSize = 15,
-                Content = captured.Name,
-                Tag = captured.Key,
+                Content = row.Name,
+                Tag = row.Key,
             };
-            ApplySeasonStyle(button, captured.Key == _selectedSeasonKey);
+            ApplySeasonStyle(button, row.Key == _selectedSeasonKey);
             button.Click += (_, _) =>
             {
-                _selectedSeasonKey = captured.Key;
+                _selectedSeasonKey = row.Key;
                 foreach (var child in _seasonCards.Children)
                 {
                     if (child is Button b)
@@ -375,7 +374,6 @@ public sealed class DetailPage : UserControl
         _episodes.Children.Clear();
         foreach (var episode in _episodeRows)
         {
-            var captured = episode;
             var card = new Border
             {
                 Background = (Brush)Application.Current.Resources["BrushCard"],
@@ -390,8 +388,8 @@ public sealed class DetailPage : UserControl
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             var meta = new StackPanel { Spacing = 8 };
-            meta.Children.Add(new TextBlock { Text = captured.Title, FontWeight = FontWeights.Bold, FontSize = 16 });
-            meta.Children.Add(new SimpleProgressBar { Height = 6, Value = captured.Progress });
+            meta.Children.Add(new TextBlock { Text = episode.Title, FontWeight = FontWeights.Bold, FontSize = 16 });
+            meta.Children.Add(new SimpleProgressBar { Height = 6, Value = episode.Progress });
             grid.Children.Add(meta);
 
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
@@ -402,9 +400,9 @@ public sealed class DetailPage : UserControl
                 Width = 110,
                 Margin = new Thickness(12, 0, 0, 0),
             };
-            play.Click += (_, _) => _shell.RequestPlay(captured.Channel);
+            play.Click += (_, _) => _shell.RequestPlay(episode.Channel);
             actions.Children.Add(play);
-            actions.Children.Add(new DownloadActionPanel(_shell, captured.Channel, startWidth: 110));
+            actions.Children.Add(new DownloadActionPanel(_shell, episode.Channel, startWidth: 110));
             Grid.SetColumn(actions, 1);
             grid.Children.Add(actions);
 

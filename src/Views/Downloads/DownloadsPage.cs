@@ -47,8 +47,8 @@ namespace GalriTo.Views.Downloads
             Grid.SetRow(_empty, 1);
             root.Children.Add(_empty);
 
-            _scroller = PosterWrap.Create(168, 300);
-            _grid = PosterWrap.PanelOf(_scroller)!;
+            _scroller = PosterWrap.Create(PosterTile.CellWidth, PosterTile.DownloadCellHeight);
+            _grid = PosterWrap.PanelOf(_scroller);
             Grid.SetRow(_scroller, 1);
             root.Children.Add(_scroller);
             Content = root;
@@ -68,7 +68,7 @@ namespace GalriTo.Views.Downloads
             if (DispatcherQueue.HasThreadAccess)
                 Sync();
             else
-                DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Normal, () => Sync());
+                DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Normal, Sync);
         }
 
         /// <summary>Update live values in place; rebuild only when the item set
@@ -110,24 +110,23 @@ namespace GalriTo.Views.Downloads
 
             foreach (var item in items.ToList())
             {
-                var captured = item;
                 // Icon strip: play (only once complete), pause, resume, remove.
                 // BindIcons rewrites it per status.
                 var icons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center };
                 var tile = new PosterTile(
-                    captured.Channel.Name,
-                    PosterTile.UrlFor(captured.Channel, _shell.Session.Library),
-                    captured.Progress,
+                    item.Channel.Name,
+                    PosterTile.UrlFor(item.Channel, _shell.Session.Library),
+                    item.Progress,
                     () =>
                     {
-                        if (captured.Status == DownloadStatus.Completed)
-                            _shell.RequestPlay(captured.Channel);
+                        if (item.Status == DownloadStatus.Completed)
+                            _shell.RequestPlay(item.Channel);
                     },
                     icons);
                 _grid.Children.Add(tile);
                 var ui = new TileUi(tile, icons);
-                _tiles[captured.Id] = ui;
-                BindIcons(ui, captured);
+                _tiles[item.Id] = ui;
+                BindIcons(ui, item);
             }
         }
 

@@ -45,7 +45,7 @@ public sealed class PlayerPage : UserControl
         _progress = progress;
         _shell = shell;
         FontFamily = LocalAssets.Family;
-        Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0, 0, 0));
+        Background = new SolidColorBrush(Microsoft.UI.Colors.Black);
 
         var root = new Grid();
         root.Children.Add(_video);
