@@ -125,7 +125,7 @@ public class LoginTests
     }
 
     [Fact]
-    public async Task OpenSignupAsksTheResolverAndShowsTheLaunchError()
+    public async Task OpenSignupOpensTheAddressTheResolverGives()
     {
         var stub = TestEnv.Stub;
         TestEnv.FreshDataFolder();
@@ -135,7 +135,8 @@ public class LoginTests
         await login.OpenSignupAsync();
 
         Assert.Equal(before + 1, stub.SignupRequests);
+        Assert.Equal(new Uri(stub.BaseUri, "register"), Windows.System.Launcher.LastUri);
         Assert.False(login.IsOpeningSignup);
-        Assert.False(string.IsNullOrEmpty(login.ErrorMessage));
+        Assert.Null(login.ErrorMessage);
     }
 }
