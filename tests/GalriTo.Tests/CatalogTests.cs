@@ -32,7 +32,7 @@ public class CatalogTests
         Assert.Equal(5, library.ChannelsIn(null, MediaKind.Live).Count());
         Assert.Equal(2, library.ChannelCount("2", MediaKind.Live));
         Assert.Equal(3, library.ChannelCount(null, MediaKind.Movie));
-        Assert.Equal(2, library.ChannelCount("10", MediaKind.Vod));
+        Assert.Equal(2, library.ChannelCount("10", MediaKind.Movie));
         Assert.Equal(1, library.ChannelCount("21", MediaKind.Series));
         Assert.Equal("Old Souk", Assert.Single(library.SeriesIn("20")).Name);
         Assert.Equal(library.LiveCategories.Sum(c => library.ChannelCount(c.CategoryId, MediaKind.Live)), library.LiveChannels.Count);

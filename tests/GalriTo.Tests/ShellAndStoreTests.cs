@@ -113,7 +113,7 @@ public class ShellAndStoreTests
         hidden.Toggle("2", MediaKind.Live);
 
         Assert.Equal(new[] { "1", "3" }, hidden.Visible(session.Library.LiveCategories, MediaKind.Live).Select(c => c.CategoryId));
-        Assert.Equal(2, hidden.Visible(new[] { new XtreamCategory("2", "x"), new XtreamCategory("3", "y") }, MediaKind.Vod).Count());
+        Assert.Equal(2, hidden.Visible(new[] { new XtreamCategory("2", "x"), new XtreamCategory("3", "y") }, MediaKind.Movie).Count());
     }
 
     [Fact]
@@ -122,7 +122,7 @@ public class ShellAndStoreTests
         var session = await TestEnv.SignedInAsync();
         session.Favorites!.Toggle(Movie(201));
         session.Parental!.ToggleLock(Movie(203));
-        session.HiddenCategories!.Toggle("11", MediaKind.Vod);
+        session.HiddenCategories!.Toggle("11", MediaKind.Movie);
 
         var next = new AppSession();
         await next.RestoreLastSessionAsync();
@@ -130,7 +130,7 @@ public class ShellAndStoreTests
         Assert.True(next.Favorites!.IsFavorite(Movie(201)));
         Assert.False(next.Favorites.IsFavorite(Movie(203)));
         Assert.True(next.Parental!.IsLocked(Movie(203)));
-        Assert.True(next.HiddenCategories!.IsHidden("11", MediaKind.Vod));
+        Assert.True(next.HiddenCategories!.IsHidden("11", MediaKind.Movie));
     }
 
     [Fact]

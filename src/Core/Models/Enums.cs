@@ -22,7 +22,6 @@ public enum MediaKind
 {
     Live,
     Movie,
-    Vod = Movie,
     Series,
 }
 

@@ -52,10 +52,10 @@ public sealed class LibraryService
         return c => { c.LiveCategories = categories; c.LiveChannels = channels; };
     });
 
-    public Task LoadVodIfNeededAsync(CancellationToken ct = default) => Once(MediaKind.Vod, async () =>
+    public Task LoadVodIfNeededAsync(CancellationToken ct = default) => Once(MediaKind.Movie, async () =>
     {
-        var categories = await _client.CategoriesAsync(MediaKind.Vod, ct).ConfigureAwait(false);
-        var movies = await _client.StreamsAsync(MediaKind.Vod, ct).ConfigureAwait(false);
+        var categories = await _client.CategoriesAsync(MediaKind.Movie, ct).ConfigureAwait(false);
+        var movies = await _client.StreamsAsync(MediaKind.Movie, ct).ConfigureAwait(false);
         return c => { c.VodCategories = categories; c.VodChannels = movies; };
     });
 

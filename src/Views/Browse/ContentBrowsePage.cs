@@ -224,7 +224,7 @@ public sealed class ContentBrowsePage : UserControl, IDisposable
     private string Title => _kind switch
     {
         MediaKind.Live => _shell.T(L10nKey.Live),
-        MediaKind.Vod => _shell.T(L10nKey.Movies),
+        MediaKind.Movie => _shell.T(L10nKey.Movies),
         _ => _shell.T(L10nKey.Series),
     };
 
@@ -236,7 +236,7 @@ public sealed class ContentBrowsePage : UserControl, IDisposable
         try
         {
             if (_kind == MediaKind.Live) await lib.LoadLiveIfNeededAsync();
-            else if (_kind == MediaKind.Vod) await lib.LoadVodIfNeededAsync();
+            else if (_kind == MediaKind.Movie) await lib.LoadVodIfNeededAsync();
             else await lib.LoadSeriesIfNeededAsync();
         }
         catch (Exception ex) { CrashLog.Write("Browse LoadAsync failed", ex); }
@@ -259,7 +259,7 @@ public sealed class ContentBrowsePage : UserControl, IDisposable
         var raw = _kind switch
         {
             MediaKind.Live => lib.LiveCategories,
-            MediaKind.Vod => lib.VodCategories,
+            MediaKind.Movie => lib.VodCategories,
             _ => lib.SeriesCategories,
         };
         var hidden = _shell.Session.HiddenCategories;

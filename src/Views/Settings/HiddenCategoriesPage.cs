@@ -53,7 +53,7 @@ public sealed class HiddenCategoriesPage : UserControl
         foreach (var (title, kind, categories) in new[]
                  {
                      (L10nKey.Live, MediaKind.Live, library.LiveCategories),
-                     (L10nKey.Movies, MediaKind.Vod, library.VodCategories),
+                     (L10nKey.Movies, MediaKind.Movie, library.VodCategories),
                      (L10nKey.Series, MediaKind.Series, library.SeriesCategories),
                  })
         {
