@@ -106,5 +106,12 @@ public class CatalogTests
 
         Assert.NotNull(session.Library.LoadError);
         Assert.Empty(session.Library.VodChannels);
+
+        await using var back = await PanelStubServer.StartAsync(url: stub.BaseUri.ToString());
+        await session.Library.LoadSeriesIfNeededAsync();
+        Assert.Equal(2, session.Library.SeriesList.Count);
+        Assert.NotNull(session.Library.LoadError);
+        await session.Library.LoadVodIfNeededAsync();
+        Assert.Null(session.Library.LoadError);
     }
 }

@@ -163,7 +163,9 @@ public sealed class DownloadManager
             if (response.StatusCode != HttpStatusCode.PartialContent)
                 have = 0;
             item.TotalBytes = have + (response.Content.Headers.ContentLength ?? 0);
-            item.ReceivedBytes = have;
+            lock (_running)
+                if (!ct.IsCancellationRequested)
+                    item.ReceivedBytes = have;
             Finish(item, DownloadStatus.Downloading, ct);
 
             await using (var file = new FileStream(part, have > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write))
@@ -174,7 +176,9 @@ public sealed class DownloadManager
                 while ((read = await body.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
                 {
                     await file.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
-                    item.ReceivedBytes += read;
+                    lock (_running)
+                        if (!ct.IsCancellationRequested)
+                            item.ReceivedBytes += read;
                     Changed?.Invoke();
                 }
             }

@@ -22,6 +22,7 @@ public sealed class LibraryService
     private readonly Catalog _catalog;
     private readonly object _gate = new();
     private readonly Dictionary<MediaKind, Task> _loads = new();
+    private readonly Dictionary<MediaKind, string> _errors = new();
     private LiveStreamFormat _liveFormat;
 
     internal LibraryService(XtreamClient client, string folder, LiveStreamFormat liveFormat)
@@ -36,7 +37,14 @@ public sealed class LibraryService
     public event Action? Changed;
 
     public bool HasWarmHomeCache { get; }
-    public string? LoadError { get; private set; }
+    public string? LoadError
+    {
+        get
+        {
+            lock (_gate)
+                return _errors.Values.FirstOrDefault();
+        }
+    }
 
     public IReadOnlyList<XtreamCategory> LiveCategories => _catalog.LiveCategories;
     public IReadOnlyList<XtreamCategory> VodCategories => _catalog.VodCategories;
@@ -101,7 +109,7 @@ public sealed class LibraryService
         }
     }
 
-    /// <summary>Fetches one kind; a failure is kept in LoadError and what was loaded stays.</summary>
+    /// <summary>Fetches one kind; a failure is kept in LoadError until that kind loads, and what was loaded stays.</summary>
     private async Task LoadAsync(MediaKind kind, Func<Task<Action<Catalog>>> fetch)
     {
         await Task.Yield();
@@ -112,14 +120,16 @@ public sealed class LibraryService
             {
                 apply(_catalog);
                 JsonFile.Write(_cachePath, _catalog);
+                _errors.Remove(kind);
             }
-            LoadError = null;
         }
         catch (Exception ex)
         {
-            LoadError = ex.Message;
             lock (_gate)
+            {
+                _errors[kind] = ex.Message;
                 _loads.Remove(kind);
+            }
         }
         Changed?.Invoke();
     }
