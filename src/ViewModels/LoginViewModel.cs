@@ -139,7 +139,8 @@ public sealed partial class LoginViewModel : ObservableObject
         try
         {
             var url = await CodeResolverClient.FetchSignupUrlAsync();
-            await Launcher.LaunchUriAsync(url);
+            if (!await Launcher.LaunchUriAsync(url))
+                throw new InvalidOperationException($"The system did not open {url}");
         }
         catch (Exception ex)
         {

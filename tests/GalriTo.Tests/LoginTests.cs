@@ -138,5 +138,11 @@ public class LoginTests
         Assert.Equal(new Uri(stub.BaseUri, "register"), Windows.System.Launcher.LastUri);
         Assert.False(login.IsOpeningSignup);
         Assert.Null(login.ErrorMessage);
+
+        Windows.System.Launcher.Opens = false;
+        try { await login.OpenSignupAsync(); }
+        finally { Windows.System.Launcher.Opens = true; }
+        Assert.NotNull(login.ErrorMessage);
+        Assert.False(login.IsOpeningSignup);
     }
 }

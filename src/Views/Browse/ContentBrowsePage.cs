@@ -307,6 +307,7 @@ public sealed class ContentBrowsePage : UserControl, IDisposable
         {
             var list = lib.SeriesIn(_selectedCategoryId)
                 .Where(s => string.IsNullOrEmpty(query) || s.Name.Contains(query, StringComparison.CurrentCultureIgnoreCase))
+                .Where(_ => !favOnly)
                 .ToList();
             var posters = list.Select(s =>
                 new PosterRow(
@@ -505,7 +506,7 @@ public sealed class ContentBrowsePage : UserControl, IDisposable
             try
             {
                 var placeholder = await LocalAssets.LoadLocalBitmapAsync(LocalAssets.AppIconPath).ConfigureAwait(true);
-                if (placeholder is not null)
+                if (placeholder is not null && image.Tag as string == url)
                 {
                     image.Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform;
                     image.Source = placeholder;

@@ -208,9 +208,11 @@ public sealed class DetailPage : UserControl
                 RebuildEpisodes();
             }
         }
-        catch
+        catch (Exception ex)
         {
+            CrashLog.Write("Detail LoadAsync failed", ex);
             _plot.Text = _series?.Plot ?? "";
+            _meta.Text = _shell.T(L10nKey.LoadingError);
         }
     }
 
